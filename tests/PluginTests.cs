@@ -1,4 +1,5 @@
 using System.IO;
+using System.Reflection;
 using EmotesAPI;
 using RoR2;
 using Xunit;
@@ -22,7 +23,7 @@ namespace SmugDanceFix.Tests
                             "in emote list / random pool: yes (0 of 1)", log.ToString());
             Assert.DoesNotContain("[Warning", log.ToString());
             Assert.DoesNotContain("[Error", log.ToString());
-            Assert.NotNull(typeof(MusicPlayer).GetField("thread", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null));
+            Assert.NotNull(typeof(MusicPlayer).GetField("thread", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null));
             string config = File.ReadAllText(ConfigPath);
             foreach (string key in new[] { "AllowMovement", "SyncDanceToMusic", "RemoveScreenFilter", "DimGameMusic",
                                            "Volume", "FullVolumeRange", "HearingRange", "FadeInSeconds", "FadeOutSeconds" })
