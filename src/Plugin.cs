@@ -292,11 +292,9 @@ namespace SmugDanceFix
 
                         // Squaring the gain makes the fade sound more even than a linear ramp
                         // would.
-                        float gainLeft = gain * gain;
-                        float gainRight = gain * gain;
-
-                        float targetLeft = TargetLeft * gainLeft;
-                        float targetRight = TargetRight * gainRight;
+                        float fade = gain * gain;
+                        float targetLeft = TargetLeft * fade;
+                        float targetRight = TargetRight * fade;
 
                         for (int m = 0; m < BufferFrames; m++)
                         {
